@@ -378,6 +378,7 @@ namespace RA_Simu
                                 Send("GNCH:0006", ResType.CANCEL);
                             }
                         }
+                        if (err) Send(cmd, ResType.NACK);
                         break;
 
 
