@@ -16,6 +16,8 @@ namespace RA_Simu.Tests
             sim.Drop();
             sim.Accept();
             sim.Ask("oALN1.STAT", "aALN1.STAT:10000/0000");
+            // With no connection (before Connect, or after the host left) nothing is sent.
+            Assert.False(new Communication().Send("eALN1.CNCT"));
         }
 
         [Fact]

@@ -177,7 +177,7 @@ namespace RA_Simu
         public bool Send(string cmd)
         {
             // Undeliverable unless the connection is valid
-            if (client.Connected)
+            if (IsConnected)
             {
                 // Convert string to bytes
                 byte[] data;
