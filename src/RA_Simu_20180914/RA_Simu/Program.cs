@@ -149,8 +149,8 @@ namespace RA_Simu
                 string cmd = m.Groups["cmd"].Value;
                 string option = m.Groups["options"].Value;
 
-                int ids, chipAngle = 0, chipDepth = 0, chipWidth = 0;
-                int[] ids2 = new int[2];
+                int idCount, chipAngle = 0, chipDepth = 0, chipWidth = 0;
+                int[] ids = new int[2];
                 List<string> values = new List<string>();
                 var optType = OPTION_TYPE.NONE;
 
@@ -159,7 +159,7 @@ namespace RA_Simu
                     if (option[0] == '.')
                     {
                         option = option.Substring(1);
-                        optType = CheckOptionType(option, out ids, out ids2[0], out ids2[1]);
+                        optType = CheckOptionType(option, out idCount, out ids[0], out ids[1]);
                     }
                     else if (option[0] == '(')
                     {
@@ -188,9 +188,9 @@ namespace RA_Simu
                     case "DALN":
                         if (optType == OPTION_TYPE.GTDT)
                         {
-                            if (ids2[0] == 0)
+                            if (ids[0] == 0)
                                 SendAck(cmd, "+" + rnd.Next(360000));
-                            else if (ids2[0] == 14)
+                            else if (ids[0] == 14)
                                 SendAck(cmd, "+" + rnd.Next(360000));
                         }
                         else if (optType == OPTION_TYPE.STDT)
@@ -390,29 +390,29 @@ namespace RA_Simu
             }
         }
 
-        static OPTION_TYPE CheckOptionType(string option, out int ids, out int id1, out int id2)
+        static OPTION_TYPE CheckOptionType(string option, out int idCount, out int id1, out int id2)
         {
             var opt = option.ToUpper();
             if (opt.Substring(0, 4) == "GTDT")
             {
-                CheckIds(option, out ids, out id1, out id2);
+                CheckIds(option, out idCount, out id1, out id2);
                 return OPTION_TYPE.GTDT;
             }
             else if (opt.Substring(0, 4) == "STDT")
             {
-                CheckIds(option, out ids, out id1, out id2);
+                CheckIds(option, out idCount, out id1, out id2);
                 return OPTION_TYPE.STDT;
             }
-            ids = id1 = id2 = 0;
+            idCount = id1 = id2 = 0;
             return OPTION_TYPE.OTHER;
         }
 
-        static void CheckIds(string option, out int ids, out int id1, out int id2)
+        static void CheckIds(string option, out int idCount, out int id1, out int id2)
         {
             var m = Regex.Match(option, @".*\[(?<id1>\d+)\]\[(?<id2>\d+)\]");
             if (m.Success)
             {
-                ids = 2;
+                idCount = 2;
                 int.TryParse(m.Groups["id1"].Value, out id1);
                 int.TryParse(m.Groups["id2"].Value, out id2);
             }
@@ -421,13 +421,13 @@ namespace RA_Simu
                 m = Regex.Match(option, @".*\[(?<id1>\d+)\]");
                 if (m.Success)
                 {
-                    ids = 1;
+                    idCount = 1;
                     int.TryParse(m.Groups["id1"].Value, out id1);
                     id2 = 0;
                 }
                 else
                 {
-                    ids = id1 = id2 = 0;
+                    idCount = id1 = id2 = 0;
                 }
             }
         }
