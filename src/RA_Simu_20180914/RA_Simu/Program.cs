@@ -65,8 +65,6 @@ namespace RA_Simu
 
         static void CheckKey()
         {
-            string s = "";
-
             if (Console.KeyAvailable)
             {
                 var k = Console.ReadKey(true);
@@ -80,8 +78,7 @@ namespace RA_Simu
                             break;
                         case ConsoleKey.A:
                             Console.Write("Input Alarm Code (4 digits hex): ");
-                            s = Console.ReadLine();
-                            alarmCode = (s + "0000").Substring(0, 4);
+                            alarmCode = (Console.ReadLine() + "0000").Substring(0, 4);
                             alarmOccured = false;
                             break;
                         case ConsoleKey.D:
@@ -118,8 +115,7 @@ namespace RA_Simu
                             break;
                         case ConsoleKey.T:
                             Console.Write("Input Rotation Type (0:CCW 1:CW): ");
-                            string rt = Console.ReadLine();
-                            int.TryParse(rt, out rotate);
+                            int.TryParse(Console.ReadLine(), out rotate);
                             Console.WriteLine("Rotation Type: {0}", rotate == 0 ? "CCW" : "CW");
                             break;                            
                         default:
